@@ -10,9 +10,12 @@ public class InstallerTests{
     static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/"));
     readonly string state = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
+    static InstallerTests(){
+        Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
     public InstallerTests(){
         Environment.SetEnvironmentVariable("STUB_STATE", state);
-        Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
     }
 
     string[] Lines(string name){
