@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Collections;
 using System.Collections.Generic;
 using System.Configuration.Install;
+using System.Text.RegularExpressions;
 
 [RunInstaller(true)]
 public class installOvpnService : Installer{
@@ -106,10 +107,11 @@ public class installOvpnService : Installer{
 
     private void SetDefaultPath(string CurrentPath)
     {
+        // Trailing backslashes are doubled, so that the last one does not escape the closing quote.
         ProcessStartInfo setPathConfig = new ProcessStartInfo
         {
             FileName = "cmd.exe",
-            Arguments = "/C reg add \"HKEY_LOCAL_MACHINE\\Software\\OpenVPN\" /ve /d \"" + CurrentPath + "\" /f",
+            Arguments = "/C reg add \"HKEY_LOCAL_MACHINE\\Software\\OpenVPN\" /ve /d \"" + Regex.Replace(CurrentPath, @"\\+$", "$0$0") + "\" /f",
             UseShellExecute = true,
             CreateNoWindow = true,
             Verb = "runas"

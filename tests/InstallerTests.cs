@@ -31,6 +31,8 @@ public class InstallerTests{
         Assert.True(File.Exists(Path.Combine(state, "running/OpenVPNService")));
         Assert.Equal(new[]{ Stubs + @"bin\OemVista.inf" }, Lines("drivers"));
         Assert.Single(Lines("adapters"));
+        Program.Main(new[]{ "install", state + @"\" });
+        Assert.Equal(new[]{ state + @"\" }, Lines("reg/HKEY_LOCAL_MACHINE/Software/OpenVPN/(Default)"));
     }
 
     [Fact]
