@@ -46,16 +46,16 @@ public class installOvpnService : Installer{
     public override void Uninstall(IDictionary savedState){
         base.Uninstall(savedState);
         var targetDir = Context.Parameters["targetdir"];
-        ProcessStartInfo taskfig = new ProcessStartInfo{
+        ProcessStartInfo taskKillConfig = new ProcessStartInfo{
             FileName = "cmd.exe",
             Arguments = "/C taskkill /IM openvpn-by.exe /F",
             UseShellExecute = true,
             CreateNoWindow = true,
             Verb = "runas"
         };
-        Process task = new Process { StartInfo = taskfig };
-        task.Start();
-        task.WaitForExit();
+        Process taskKillProcess = new Process { StartInfo = taskKillConfig };
+        taskKillProcess.Start();
+        taskKillProcess.WaitForExit();
         RemoveService(targetDir, "OpenVPNService");
         // Passing null removes the machine variable.
         Environment.SetEnvironmentVariable(beltSslEnv, null, EnvironmentVariableTarget.Machine);
