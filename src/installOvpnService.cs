@@ -167,6 +167,6 @@ public class installOvpnService : Installer{
         statusProcess.WaitForExit();
         // Any non-blank output from "tapctl list" counts as an existing adapter. Only empty or
         // whitespace output leads to a new driver and adapter.
-        return (string.IsNullOrWhiteSpace(statusProcess.StandardOutput.ReadToEnd())) ? false : true;
+        return !string.IsNullOrWhiteSpace(statusProcess.StandardOutput.ReadToEnd());
     }
 }
